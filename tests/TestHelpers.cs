@@ -94,6 +94,7 @@ namespace LorraVex.Tests
         public void WaitForExit()
         {
             Assert.True(Process.WaitForExit(30000), "still running");
+            // Without a timeout it also waits until the output has been read to its end.
             Process.WaitForExit();
         }
 
