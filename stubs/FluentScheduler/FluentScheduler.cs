@@ -110,19 +110,13 @@ namespace FluentScheduler
 
         private void Run()
         {
-            if (period == Timeout.InfiniteTimeSpan)
-                JobManager.Remove(this);
             // Counted before the checks, so StopAndBlock either waits for this run or the run sees
             // the stop.
-            if ((Interlocked.Increment(ref running) > 1 && nonReentrant) || Disabled || stopped)
-            {
-                Interlocked.Decrement(ref running);
-                return;
-            }
-
+            int runs = Interlocked.Increment(ref running);
             try
             {
-                job();
+                if ((runs == 1 || !nonReentrant) && !Disabled && !stopped)
+                    job();
             }
             catch (Exception)
             {
@@ -131,6 +125,9 @@ namespace FluentScheduler
             finally
             {
                 Interlocked.Decrement(ref running);
+                // A run-once schedule stays listed while it runs, so StopAndBlock waits for it.
+                if (period == Timeout.InfiniteTimeSpan)
+                    JobManager.Remove(this);
             }
         }
     }
