@@ -10,8 +10,7 @@ namespace LorraVex.Tests
     /// </summary>
     public class StartupTests
     {
-        private const string Webtap = "OK\r\noutput_id;timestamp;hac_id;session_id;event_type;tapmodule_name;channel;dosage;amount\r\n"
-            + "3;1765792800;1;10;1;bar;2;1;250\r\n";
+        private const string Webtap = "OK\r\n" + WebtapTests.Header + "3;1765792800;1;10;1;bar;2;1;250\r\n";
 
         private static ServiceConfig Config(string database, string webtapUrl)
         {
@@ -33,7 +32,7 @@ namespace LorraVex.Tests
             using (var webtap = new TestHttpServer(request => (200, Webtap)))
             {
                 ChildProcess.WriteConfig(Config(TestDatabase.ConnectionString, webtap.Url));
-                using (var service = new ChildProcess("mono", $"\"{ChildProcess.Exe}\" --standalone"))
+                using (var service = ChildProcess.Standalone())
                 {
                     service.WaitForOutput("Integration smarttap is disabled");
                     Assert.Contains("Press ENTER key to exit...", service.Output);
@@ -50,7 +49,7 @@ namespace LorraVex.Tests
             }
 
             File.Delete(ChildProcess.AppData + "/service.config");
-            using (var service = new ChildProcess("mono", $"\"{ChildProcess.Exe}\" --standalone"))
+            using (var service = ChildProcess.Standalone())
             {
                 service.WaitForExit();
                 Assert.Contains("Startup failed, exiting...", service.Output);
@@ -62,7 +61,7 @@ namespace LorraVex.Tests
         {
             TestDatabase.Reset("2");
             ChildProcess.WriteConfig(Config(TestDatabase.ConnectionString, "http://127.0.0.1:9"));
-            using (var service = new ChildProcess("mono", $"\"{ChildProcess.Exe}\" --standalone"))
+            using (var service = ChildProcess.Standalone())
             {
                 service.WaitForOutput("Need tap integration version 1");
                 Assert.Null(TestDatabase.Query(db => db.TapIntegration.Find("webtap")));
@@ -70,7 +69,7 @@ namespace LorraVex.Tests
             }
 
             ChildProcess.WriteConfig(Config("Host=127.0.0.1;Port=9;Database=none;Username=none", "http://127.0.0.1:9"));
-            using (var service = new ChildProcess("mono", $"\"{ChildProcess.Exe}\" --standalone"))
+            using (var service = ChildProcess.Standalone())
             {
                 service.WaitForOutput("Retry in 30 seconds");
                 Assert.DoesNotContain("Job registered", service.Output);

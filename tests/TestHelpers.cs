@@ -67,6 +67,11 @@ namespace LorraVex.Tests
                 new XmlSerializer(typeof(ServiceConfig)).Serialize(file, config);
         }
 
+        public static ChildProcess Standalone()
+        {
+            return new ChildProcess("mono", $"\"{Exe}\" --standalone");
+        }
+
         public ChildProcess(string fileName, string arguments)
         {
             var info = new ProcessStartInfo(fileName, arguments)

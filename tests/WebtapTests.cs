@@ -7,7 +7,7 @@ namespace LorraVex.Tests
 {
     public class WebtapTests
     {
-        private const string Header = "output_id;timestamp;hac_id;session_id;event_type;tapmodule_name;channel;dosage;amount\r\n";
+        internal const string Header = "output_id;timestamp;hac_id;session_id;event_type;tapmodule_name;channel;dosage;amount\r\n";
 
         [Fact]
         public void ResponseParserReadsOkAndRejectsOtherAnswers()
