@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LorraVex.TapIntegration;
 using Newtonsoft.Json;
-using LorraVex.TapIntegration;
 
 namespace LorraVex.TapIntegration.Beconet.Webtap
 {
